@@ -54,11 +54,11 @@ namespace Stiply
             // parse arguments
             for (int i = 0; i < args.Length; i++)
             {
-                // The whole argument is lowercased, values included, and only the text between the
-                // first and second '=' is kept. An unknown option is ignored. A value option
-                // written without '=' throws here, before the try block, so no error window is
-                // shown.
-                List<string> paramSplit = args[i].ToLower().Split('=').ToList<string>();
+                // Only the option's name is lowercased, and the value is everything after the
+                // first '='. An unknown option is ignored. A value option written without '='
+                // throws here, before the try block, so no error window is shown.
+                List<string> paramSplit = args[i].Split(new[] { '=' }, 2).ToList<string>();
+                paramSplit[0] = paramSplit[0].ToLower();
                 switch (paramSplit[0])
                 {
                     case "/administration":

@@ -2,6 +2,7 @@ namespace Stiply
 {
     using PdfImage.Helpers;
     using RestSharp;
+    using RestSharp.Authenticators;
     using System;
     using System.Collections.Generic;
     using System.Configuration;

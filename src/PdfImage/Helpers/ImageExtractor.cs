@@ -98,10 +98,9 @@ namespace PdfImage.Helpers
                 var xPos = imageCTM[6];
                 var yPos = imageCTM[7];
                 var originalYPos = imageCTM[4];
-                var originalXPos = renderInfo.GetStartPoint()[2];
-                // The y value is counted from the top of the page. For example, page height 842,
-                // yPos 100 and CTM[4] 50 give 842 - 100 + 50 = 792.
-                _stiplyImages.Add(new StiplyImage(image, xPos, _pageHeight - yPos + originalYPos, originalXPos, _pageWidth, _pageHeight));
+                // The y value is the image's top edge counted from the top of the page. For
+                // example, page height 842, yPos 100 and CTM[4] 50 give 842 - 100 - 50 = 692.
+                _stiplyImages.Add(new StiplyImage(image, xPos, _pageHeight - yPos - originalYPos, _currentPage, _pageWidth, _pageHeight));
             }
         }
     }
