@@ -99,8 +99,6 @@ namespace StiplyApi
             }
 
             string[] path = request.Url.AbsolutePath.Substring(_basePath.Length).Trim('/').Split('/');
-            if (request.HttpMethod != "POST")
-                return Refuse(405, "Alleen POST wordt ondersteund");
             if (path.SequenceEqual(new[] { "actions", "ping" }))
             {
                 var ping = _json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(body));
