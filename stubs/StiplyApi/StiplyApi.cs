@@ -145,15 +145,16 @@ namespace StiplyApi
                 fields[name] = name == "file" ? value : Encoding.UTF8.GetString(Latin1.GetBytes(value));
             }
 
-            if (!fields.ContainsKey("file") || string.IsNullOrEmpty(fields.ContainsKey("doc_name") ? fields["doc_name"] : null))
+            Func<string, string> field = name => fields.ContainsKey(name) ? fields[name] : null;
+            if (field("file") == null || string.IsNullOrEmpty(field("doc_name")))
                 return Refuse(422, "Een ondertekenverzoek heeft een bestand en een doc_name nodig");
 
             var signRequest = new SignRequest
             {
                 DocName = fields["doc_name"],
-                Term = fields.ContainsKey("term") ? fields["term"] : null,
-                Message = fields.ContainsKey("message") ? fields["message"] : null,
-                Comment = fields.ContainsKey("comment") ? fields["comment"] : null,
+                Term = field("term"),
+                Message = field("message"),
+                Comment = field("comment"),
                 FileSize = fields["file"].Length
             };
             string key = Guid.NewGuid().ToString("N");
@@ -182,8 +183,13 @@ namespace StiplyApi
             });
         }
 
-        private static IEnumerable<object> Names(Dictionary<string, object> signer, string list)
+        /// <summary>
+        /// The names in a signer's "roles" or "fields"; none where the signer has no such list.
+        /// </summary>
+        public static IEnumerable<object> Names(Dictionary<string, object> signer, string list)
         {
+            if (!signer.ContainsKey(list))
+                return new object[0];
             return ((System.Collections.ArrayList)signer[list]).Cast<Dictionary<string, object>>().Select(item => item["name"]);
         }
 

@@ -132,7 +132,7 @@ namespace iTextSharp.text.pdf.parser
         /// </summary>
         public Matrix GetImageCTM()
         {
-            var bounds = _image.Bounds;
+            var bounds = _image.BoundingBox;
             return new Matrix((float)bounds.Width, 0, 0, (float)bounds.Height, (float)bounds.Left, (float)bounds.Bottom);
         }
     }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
@@ -78,11 +77,6 @@ namespace Stiply.Tests
             return api;
         }
 
-        static IEnumerable<object> Names(Dictionary<string, object> signer, string list)
-        {
-            return signer.ContainsKey(list) ? ((ArrayList)signer[list]).Cast<Dictionary<string, object>>().Select(item => item["name"]) : new object[0];
-        }
-
         [Fact]
         public void MissingDocumentIsReportedInTheErrorWindow()
         {
@@ -129,10 +123,10 @@ namespace Stiply.Tests
             Assert.True(request.Sent);
             Assert.Equal(new[] { "ouder1@example.org", "ouder2@example.org", "gastouder@example.org", ConfigurationManager.AppSettings["OrganisationMail"] },
                 request.Signers.Select(s => s["email"]));
-            Assert.Equal(new[] { "signature1", "signature2", "signatureG", "signaturecompany" }, request.Signers.Select(s => Names(s, "roles").Single()));
-            Assert.Equal(new[] { "textfield1_1", "textfield1_2" }, Names(request.Signers[0], "fields"));
-            Assert.Equal(new[] { "textfield2_1" }, Names(request.Signers[1], "fields"));
-            Assert.Empty(Names(request.Signers[2], "fields"));
+            Assert.Equal(new[] { "signature1", "signature2", "signatureG", "signaturecompany" }, request.Signers.Select(s => StiplyApiServer.Names(s, "roles").Single()));
+            Assert.Equal(new[] { "textfield1_1", "textfield1_2" }, StiplyApiServer.Names(request.Signers[0], "fields"));
+            Assert.Equal(new[] { "textfield2_1" }, StiplyApiServer.Names(request.Signers[1], "fields"));
+            Assert.Empty(StiplyApiServer.Names(request.Signers[2], "fields"));
             Assert.Equal("NL12ABCD", ((Dictionary<string, object>)request.Signers[0]["signer_id"])["code"]);
             Assert.True(request.Signers.Skip(1).All(s => !s.ContainsKey("signer_id")));
             Assert.Contains("Test Stiply connectie", output);
