@@ -115,8 +115,8 @@ namespace Stiply
             Log(registry);
 
             // Registry.GetValue returns defaultValue when the value name is absent, but null when
-            // the key itself does not exist.
-            return (T)Microsoft.Win32.Registry.GetValue(registry, value, defaultValue);
+            // the key itself does not exist, so null falls back to defaultValue too.
+            return (T)(Microsoft.Win32.Registry.GetValue(registry, value, defaultValue) ?? defaultValue);
         }
 
         object ExecuteRequest(RestRequest request)
@@ -131,6 +131,10 @@ namespace Stiply
             if (response.ErrorException != null)
                 Log("Exception: " + response.ErrorException.Message);
             Log(response.Content);
+
+            // A request that got no response (no connection, timeout) is a failure.
+            if (response.ErrorException != null)
+                throw response.ErrorException;
 
             string content = response.Content;
 

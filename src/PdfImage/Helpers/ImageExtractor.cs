@@ -38,6 +38,7 @@ namespace PdfImage.Helpers
         public static List<StiplyImage> ExtractImagesFromFile(string pdfFileName)
         {
             var extractor = new ImageExtractor();
+            using (extractor._baseImage)
             using (var pdfReader = new iTextSharp.text.pdf.PdfReader(pdfFileName))
             {
                 if (pdfReader.IsEncrypted())
@@ -64,8 +65,8 @@ namespace PdfImage.Helpers
         public void RenderText(TextRenderInfo renderInfo) { }
 
         /// <summary>
-        /// Compares only five sample pixels: the four corners and (10, 10). Both bitmaps need to be
-        /// at least 11 by 11 pixels, or GetPixel(10, 10) throws.
+        /// Compares only five sample pixels: the four corners and (10, 10). A bitmap smaller than 11
+        /// by 11 pixels has no (10, 10) and never matches.
         /// </summary>
         private bool CompareBitmaps(System.Drawing.Image left, System.Drawing.Image right)
         {
@@ -78,6 +79,9 @@ namespace PdfImage.Helpers
 
             System.Drawing.Bitmap leftBitmap = left as Bitmap, rightBitmap = right as Bitmap;
             if (leftBitmap == null || rightBitmap == null)
+                return false;
+
+            if (leftBitmap.Width <= 10 || leftBitmap.Height <= 10 || rightBitmap.Width <= 10 || rightBitmap.Height <= 10)
                 return false;
 
             return leftBitmap.GetPixel(0, 0).ToArgb() == rightBitmap.GetPixel(0, 0).ToArgb()
@@ -102,6 +106,8 @@ namespace PdfImage.Helpers
                 // example, page height 842, yPos 100 and CTM[4] 50 give 842 - 100 - 50 = 692.
                 _stiplyImages.Add(new StiplyImage(image, xPos, _pageHeight - yPos - originalYPos, _currentPage, _pageWidth, _pageHeight));
             }
+            else if (image != null)
+                image.Dispose();
         }
     }
 
