@@ -57,7 +57,7 @@ namespace Stiply
                 // Only the option's name is lowercased, and the value is everything after the
                 // first '='. An unknown option is ignored. A value option written without '='
                 // throws here, before the try block, so no error window is shown.
-                List<string> paramSplit = args[i].Split(new[] { '=' }, 2).ToList<string>();
+                List<string> paramSplit = args[i].Split(new[] { '=' }, 2).ToList();
                 paramSplit[0] = paramSplit[0].ToLower();
                 switch (paramSplit[0])
                 {
@@ -111,12 +111,12 @@ namespace Stiply
                 {
                     // copy file to temp location
                     var tempFile = System.IO.Path.GetTempPath() + Guid.NewGuid().ToString() + ".pdf";
-                    CompressPdf(sDocument, tempFile);
+                    CopyPdf(sDocument, tempFile);
 
                     try
                     {
                         // read pdf for signrequests
-                        var extractor = new global::PdfImage.Helpers.TextExtractor(tempFile);
+                        var extractor = new TextExtractor(tempFile);
 
                         bool bSigner1 = extractor.HasSignature1();
                         bool bSigner2 = extractor.HasSignature2();
@@ -178,9 +178,9 @@ namespace Stiply
             catch (Exception e)
             {
                 // Only one level of inner exception is reported.
-                string errorString = "[" + e.GetType()?.ToString() + "] " + e.Message;
+                string errorString = "[" + e.GetType().ToString() + "] " + e.Message;
                 if (e.InnerException != null)
-                    errorString += Environment.NewLine + "- " + e.InnerException.GetType()?.ToString() + ": " + e.InnerException.Message;
+                    errorString += Environment.NewLine + "- " + e.InnerException.GetType().ToString() + ": " + e.InnerException.Message;
                 errorString += Environment.NewLine;
                 errorString += Environment.NewLine + "Document: " + System.IO.Path.GetFileName(sDocument);
                 errorString += Environment.NewLine + "Ondertekenaar 1: " + sRecipient1;
@@ -199,10 +199,10 @@ namespace Stiply
         }
 
         /// <summary>
-        /// This only copies the file. An existing destination is deleted first, because File.Copy
-        /// without overwrite throws when the target exists.
+        /// An existing destination is deleted first, because File.Copy without overwrite throws when
+        /// the target exists.
         /// </summary>
-        static void CompressPdf(string sourceFileName, string destFileName)
+        static void CopyPdf(string sourceFileName, string destFileName)
         {
             if (File.Exists(destFileName))
                 File.Delete(destFileName);
