@@ -136,11 +136,9 @@ namespace Stiply
             if (response.ErrorException != null)
                 throw response.ErrorException;
 
-            string content = response.Content;
-
             JavaScriptSerializer js = new JavaScriptSerializer();
 
-            dynamic result = js.Deserialize<object>(content);
+            dynamic result = js.Deserialize<object>(response.Content);
 
             int statusCode;
 
@@ -261,8 +259,6 @@ namespace Stiply
                 }
             }
 
-            string signerName = name;
-
             string requestJson;
 
             // Four request shapes: "fields" is included only when at least one text field exists.
@@ -277,7 +273,7 @@ namespace Stiply
                         roles = new[] {
                             new
                             {
-                                name = signerName
+                                name
                             }
                         },
                         signer_id_type = "emandate",
@@ -297,7 +293,7 @@ namespace Stiply
                         roles = new[] {
                             new
                             {
-                                name = signerName
+                                name
                             }
                         }
                     });
@@ -313,7 +309,7 @@ namespace Stiply
                         roles = new[] {
                             new
                             {
-                                name = signerName
+                                name
                             }
                         },
                         fields,
@@ -334,7 +330,7 @@ namespace Stiply
                         roles = new[] {
                             new
                             {
-                                name = signerName
+                                name
                             }
                         },
                         fields
