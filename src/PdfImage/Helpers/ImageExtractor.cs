@@ -101,10 +101,10 @@ namespace PdfImage.Helpers
                 var imageCTM = renderInfo.GetImageCTM();
                 var xPos = imageCTM[6];
                 var yPos = imageCTM[7];
-                var originalYPos = imageCTM[4];
+                var imageHeight = imageCTM[4];
                 // The y value is the image's top edge counted from the top of the page. For
-                // example, page height 842, yPos 100 and CTM[4] 50 give 842 - 100 - 50 = 692.
-                _stiplyImages.Add(new StiplyImage(image, xPos, _pageHeight - yPos - originalYPos, _currentPage, _pageWidth, _pageHeight));
+                // example, page height 842, yPos 100 and image height 50 give 842 - 100 - 50 = 692.
+                _stiplyImages.Add(new StiplyImage(image, xPos, _pageHeight - yPos - imageHeight, _currentPage, _pageWidth, _pageHeight));
             }
             else if (image != null)
                 image.Dispose();
